@@ -382,6 +382,7 @@ namespace StackChanges
         public static void ILManipulator(MonoMod.Cil.ILContext il)
         {
             ILCursor c = new ILCursor(il);
+            Instruction baseBuffCount = null;
 
             // MoveType.After leaves the cursor past the matched ldc.i4. Stepping back one puts it
             // on that instruction so it can be removed.
@@ -392,12 +393,14 @@ namespace StackChanges
                 // Ldc_I4 with an int operand replaces the short-form constant the match may have
                 // found, and it works for any configured count.
                 c.Emit(OpCodes.Ldc_I4, (int)StackChanges.warBondsBaseBuffCount.Value);
+                baseBuffCount = c.Prev;
             }
 
             // The cursor resets to the start so that a 5 located before the 15 is still found. The
-            // first 5 anywhere in the getter is the one replaced.
+            // first 5 anywhere in the getter, other than the base count just emitted, is the one
+            // replaced.
             c.Index = 0;
-            if (c.TryGotoNext(MoveType.After, x => x.MatchLdcI4(5)))
+            if (c.TryGotoNext(MoveType.After, x => x != baseBuffCount && x.MatchLdcI4(5)))
             {
                 c.Index--;
                 c.Remove();

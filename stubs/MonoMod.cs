@@ -40,6 +40,8 @@ namespace MonoMod.Cil
 
         public Instruction Next => index < context.Instrs.Count ? context.Instrs[index] : null;
 
+        public Instruction Prev => index > 0 ? context.Instrs[index - 1] : null;
+
         public bool TryGotoNext(params Func<Instruction, bool>[] predicates) => TryGotoNext(MoveType.Before, predicates);
 
         public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)

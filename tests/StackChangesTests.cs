@@ -15,7 +15,7 @@ public class StackChangesTests
         string game = Directory.CreateTempSubdirectory().FullName;
         Directory.SetCurrentDirectory(game);
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-        File.WriteAllText(ConfigPath, "[War Bonds]\nBase Max Buff Count = 20\nExtra Max Buff Count per Stack = 2\n");
+        File.WriteAllText(ConfigPath, "[War Bonds]\nBase Max Buff Count = 5\nExtra Max Buff Count per Stack = 2\n");
         new GameObject("BepInEx_Manager").AddComponent<StackChanges.StackChanges>();
     }
 
@@ -30,10 +30,10 @@ public class StackChangesTests
     [Fact]
     public void SettingsAreReadFromTheFileAndMissingOnesWrittenWithTheirDefault()
     {
-        Assert.Equal(20, StackChanges.StackChanges.warBondsBaseBuffCount.Value);
+        Assert.Equal(5, StackChanges.StackChanges.warBondsBaseBuffCount.Value);
         Assert.Equal(0.035f, StackChanges.StackChanges.chronicExpansionBaseBuffValue.Value);
         string file = File.ReadAllText(ConfigPath);
-        Assert.Contains("Base Max Buff Count = 20", file);
+        Assert.Contains("Base Max Buff Count = 5", file);
         Assert.Contains("[Chronic Expansion]\n\n## Vanilla = 0.035\nFirst Stack Buff = 0.035", file.ReplaceLineEndings("\n"));
     }
 
@@ -42,7 +42,7 @@ public class StackChangesTests
     {
         Assert.Contains("<style=cIsDamage>3.5%</style> <style=cStack>(+1.75% per stack)</style>", Language.GetString("ITEM_INCREASEDAMAGEONMULTIKILL_DESC"));
         Assert.Contains("by <style=cIsDamage>3%</style> <style=cStack>(+0% per stack)</style>", Language.GetString("ITEM_METEORATTACKONHIGHDAMAGE_DESC"));
-        Assert.Contains("<style=cIsUtility>20</style> <style=cStack>(+2 per stack)</style>", Language.GetString("ITEM_BARRAGEONBOSS_DESC"));
+        Assert.Contains("<style=cIsUtility>5</style> <style=cStack>(+2 per stack)</style>", Language.GetString("ITEM_BARRAGEONBOSS_DESC"));
     }
 
     [Fact]
@@ -119,6 +119,7 @@ public class StackChangesTests
     {
         BarrageOnBossBehaviour warBonds = new GameObject("Boss").AddComponent<BarrageOnBossBehaviour>();
         warBonds.stack = 3;
-        Assert.Equal(24, warBonds.maxBuffCount);
+        // The configured base count 5 is not taken for the vanilla per-stack 5.
+        Assert.Equal(9, warBonds.maxBuffCount);
     }
 }
