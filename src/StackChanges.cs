@@ -265,32 +265,32 @@ namespace StackChanges
             // Bodies without an inventory get no adjustment.
             if (sender.inventory == null) return;
 
-            int countBuffCount_Multikill = sender.GetBuffCount(RoR2.DLC2Content.Buffs.IncreaseDamageBuff);
-            int countCount_Multikill = sender.inventory.GetItemCountEffective(RoR2.DLC2Content.Items.IncreaseDamageOnMultiKill);
+            int buffCount_Multikill = sender.GetBuffCount(RoR2.DLC2Content.Buffs.IncreaseDamageBuff);
+            int itemCount_Multikill = sender.inventory.GetItemCountEffective(RoR2.DLC2Content.Items.IncreaseDamageOnMultiKill);
 
-            if (countCount_Multikill > 0)
+            if (itemCount_Multikill > 0)
             {
                 // These literals must match the game's own values, or the difference double-counts
                 // or undercounts.
-                float vanillaMultiplier = 0.035f + (0.01f * (countCount_Multikill - 1));
-                float modifiedMultiplier = chronicExpansionBaseBuffValue.Value + (chronicExpansionAdditiveBuffValue.Value * (countCount_Multikill - 1));
+                float vanillaMultiplier = 0.035f + (0.01f * (itemCount_Multikill - 1));
+                float modifiedMultiplier = chronicExpansionBaseBuffValue.Value + (chronicExpansionAdditiveBuffValue.Value * (itemCount_Multikill - 1));
                 // Vanilla already applies its own bonus per buff, so only the difference is added
                 // for each buff. For example, with 2 stacks and 5 buffs, vanilla gives 0.045 and
                 // the default config gives 0.035 + 0.0175 = 0.0525, which adds 0.0075*5 = 0.0375.
-                args.damageMultAdd += (modifiedMultiplier - vanillaMultiplier) * countBuffCount_Multikill;
+                args.damageMultAdd += (modifiedMultiplier - vanillaMultiplier) * buffCount_Multikill;
             }
 
-            int countBuffCount_Lantern = sender.GetBuffCount(RoR2.DLC2Content.Buffs.AttackSpeedPerNearbyAllyOrEnemyBuff);
-            int countCount_Lantern = sender.inventory.GetItemCountEffective(RoR2.DLC2Content.Items.AttackSpeedPerNearbyAllyOrEnemy);
+            int buffCount_Lantern = sender.GetBuffCount(RoR2.DLC2Content.Buffs.AttackSpeedPerNearbyAllyOrEnemyBuff);
+            int itemCount_Lantern = sender.inventory.GetItemCountEffective(RoR2.DLC2Content.Items.AttackSpeedPerNearbyAllyOrEnemy);
 
-            if (countCount_Lantern > 0)
+            if (itemCount_Lantern > 0)
             {
-                float vanillaMultiplier = 0.1f + (0.035f * (countCount_Lantern - 1));
-                float modifiedMultiplier = bolsteringLanternBaseBuffValue.Value + (bolsteringLanternAdditiveBuffValue.Value * (countCount_Lantern - 1));
+                float vanillaMultiplier = 0.1f + (0.035f * (itemCount_Lantern - 1));
+                float modifiedMultiplier = bolsteringLanternBaseBuffValue.Value + (bolsteringLanternAdditiveBuffValue.Value * (itemCount_Lantern - 1));
                 // The same difference approach is used here. For example, with 3 stacks vanilla
                 // gives 0.1 + 0.07 = 0.17 and the defaults give 0.1 + 0.1 = 0.2, which adds 0.03
                 // per buff.
-                args.attackSpeedMultAdd += (modifiedMultiplier - vanillaMultiplier) * countBuffCount_Lantern;
+                args.attackSpeedMultAdd += (modifiedMultiplier - vanillaMultiplier) * buffCount_Lantern;
             }
         }
 
