@@ -392,7 +392,7 @@ namespace StackChanges
                 c.Remove();
                 // Ldc_I4 with an int operand replaces the short-form constant the match may have
                 // found, and it works for any configured count.
-                c.Emit(OpCodes.Ldc_I4, (int)StackChanges.warBondsBaseBuffCount.Value);
+                c.Emit(OpCodes.Ldc_I4, StackChanges.warBondsBaseBuffCount.Value);
                 baseBuffCount = c.Prev;
             }
 
@@ -404,7 +404,7 @@ namespace StackChanges
             {
                 c.Index--;
                 c.Remove();
-                c.Emit(OpCodes.Ldc_I4, (int)StackChanges.warBondsStackBuffCount.Value);
+                c.Emit(OpCodes.Ldc_I4, StackChanges.warBondsStackBuffCount.Value);
             }
         }
     }
